@@ -1,0 +1,257 @@
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace PriteTix
+{
+    public partial class PriteTix : BaseUnityPlugin
+    {
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLeftHandEquiped))]
+        private static partial class MockLeft
+        {
+            /// <summary>
+            /// Uses the shared Transfer flag, so it acts only after a Prefix has set it; the flag
+            /// is cleared before any work so each change adds effects once.
+            /// </summary>
+            private static void Postfix(VisEquipment __instance)
+            {
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+
+                if (__instance.m_leftItemInstance)
+                {
+                    // Zero or missing means no effect for this slot; only positive indices are
+                    // instantiated.
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGleftitem", 0);
+                    if (index > 0)
+                    {
+                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_leftItemInstance.transform);
+                        var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                        // The effect is parented to the item instance, so its parent is the mesh
+                        // it wraps.
+                        comp.MeshObject = effect.transform.parent.gameObject;
+                        comp.UpdateMeshEffect();
+                    }
+                }
+            }
+        }
+        
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetHelmetEquiped))]
+        private static class MockHelmet
+        {
+            /// <summary>
+            /// Set in Prefix only when the equipped hash actually changes, so re-equipping the same
+            /// helmet adds no duplicate effect on top of the one it already carries.
+            /// </summary>
+            private static bool Transfer;
+
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentHelmetItemHash!= hash)
+                    Transfer = true;
+            }
+            private static void Postfix(VisEquipment __instance)
+            {
+                // Without a network view and its ZDO there is no stored effect index to read, so
+                // the flag stays set until a later call can use it.
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+
+                if (__instance.m_helmetItemInstance)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGhelmetitem", 0);
+                    if (index > 0)
+                    {
+                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_helmetItemInstance.transform);
+                        var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                        // Particle children are switched off before binding so only the mesh
+                        // effect shows on worn armour.
+                        foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
+                        {
+                            ch.gameObject.SetActive(false);
+                        }
+                        comp.MeshObject = effect.transform.parent.gameObject;
+                        comp.UpdateMeshEffect();
+                    }
+                }
+            }
+        }
+        
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetShoulderEquiped))]
+        private static class MockCape
+        {
+            /// <summary>
+            /// Own flag per patch class, so a change in one slot does not trigger effects for
+            /// another.
+            /// </summary>
+            private static bool Transfer;
+
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentShoulderItemHash!= hash)
+                    Transfer = true;
+            }
+            
+            private static void Postfix(VisEquipment __instance)
+            {
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+
+                // Capes may spawn several instances; each receives its own copy of the effect.
+                if (__instance.m_shoulderItemInstances != null && __instance.m_shoulderItemInstances.Count > 0)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGshoulderitem", 0);
+                    if (index > 0)
+                    {
+                        foreach (var cape in __instance.m_shoulderItemInstances)
+                        {
+
+                            // A separate effect per instance, since one effect binds to a single
+                            // mesh through its parent.
+                            GameObject effect = Instantiate(UI_T.GetEffect(index), cape.transform);
+                            var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                            foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
+                            {
+                                ch.gameObject.SetActive(false);
+                            }
+                            comp.MeshObject = effect.transform.parent.gameObject;
+                            comp.UpdateMeshEffect();
+                        }
+                    }
+                }
+            }
+        }
+        
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLegEquiped))]
+        private static class MockLegs
+        {
+            /// <summary>
+            /// Set only when the leg item hash differs from the current one.
+            /// </summary>
+            private static bool Transfer;
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentLegItemHash != hash)
+                    Transfer = true;
+            }
+            private static void Postfix(VisEquipment __instance)
+            {
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+                
+                // Empty or null instance lists mean nothing is worn in this slot, so no effect is
+                // spawned.
+                if (__instance.m_legItemInstances != null && __instance.m_legItemInstances.Count > 0)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGlegitem", 0);
+                    if (index > 0)
+                    {
+                        foreach (var leg in __instance.m_legItemInstances)
+                        {
+                            GameObject effect = Instantiate(UI_T.GetEffect(index), leg.transform);
+                            var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                            foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
+                            {
+                                ch.gameObject.SetActive(false);
+                            }
+                            comp.MeshObject = effect.transform.parent.gameObject;
+                            comp.UpdateMeshEffect();
+                        }
+                    }
+                }
+            }
+        }
+
+                
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetBackEquiped))]
+        private static class MockBackItems
+        {
+            private static bool Transfer;
+            /// <summary>
+            /// Any change to either back item or to the left variant counts as a new equip.
+            /// </summary>
+            private static void Prefix(VisEquipment __instance, int leftItem, int rightItem, int leftVariant)
+            {
+                if (
+                    __instance.m_currentLeftBackItemHash != leftItem || 
+                    __instance.m_currentRightBackItemHash != rightItem ||
+                    __instance.m_currentLeftBackItemVariant != leftVariant
+                    )
+                    Transfer = true;
+            }
+            private static void Postfix(VisEquipment __instance)
+            {
+                // Both back slots share one flag, so a change to either re-applies effects to both
+                // present instances, reading each from its own ZDO key.
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+                
+                if (__instance.m_leftBackItemInstance)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGleftbackitem", 0);
+                    if (index > 0)
+                    {
+                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_leftBackItemInstance.transform);
+                        var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                        comp.MeshObject = effect.transform.parent.gameObject;
+                        comp.UpdateMeshEffect();
+                    }
+                }
+                // Checked independently of the left side; either back item may be absent.
+                if (__instance.m_rightBackItemInstance)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGrightbackitem", 0);
+                    if (index > 0)
+                    {
+                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_rightBackItemInstance.transform);
+                        var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                        comp.MeshObject = effect.transform.parent.gameObject;
+                        comp.UpdateMeshEffect();
+                    }
+                }
+            }
+        }
+
+        
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetChestEquiped))]
+        private static class MockChest
+        {
+            /// <summary>
+            /// Set only when the chest item hash changes, so unchanged calls skip effect creation.
+            /// </summary>
+            private static bool Transfer;
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentChestItemHash !=  hash)
+                    Transfer = true;
+            }
+
+            private static void Postfix(VisEquipment __instance)
+            {
+                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                Transfer = false;
+                
+                // Every chest instance gets its own effect, with particles disabled as for other
+                // armour slots.
+                if (__instance.m_chestItemInstances != null && __instance.m_chestItemInstances.Count > 0)
+                {
+                    int index = __instance.m_nview.m_zdo.GetInt("TMGchestitem", 0);
+                    if (index > 0)
+                    {
+                        foreach (var Chest in __instance.m_chestItemInstances)
+                        {
+                            GameObject effect = Instantiate(UI_T.GetEffect(index), Chest.transform);
+                            var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                            foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
+                            {
+                                ch.gameObject.SetActive(false);
+                            }
+                            comp.MeshObject = effect.transform.parent.gameObject;
+                            comp.UpdateMeshEffect();
+                        }
+                    }
+                }
+            }
+        }
+    }
+}
