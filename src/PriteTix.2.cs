@@ -15,13 +15,8 @@ using UnityEngine.SceneManagement;
 
 namespace PriteTix
 {
-    [BepInPlugin("PriteTix", "PriteTix", "1.5.0")]
     public partial class PriteTix : BaseUnityPlugin
     {
-        private static GameObject Altar;
-        private static ConfigEntry<string>[] ReqNames = new ConfigEntry<string>[5];
-        private static ConfigEntry<int>[] ReqNumbers = new ConfigEntry<int>[5];
-
         private static void ReapplyAltarReqs()
         {
             List<Piece.Requirement> requirements = new();
@@ -313,10 +308,8 @@ namespace PriteTix
                 if(TMGcomponent == null) return;
 
                 string ItemName = ObjectDB.instance.GetItemPrefab(TMGcomponent.ReplacedPrefab)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name ?? "";
-                // ItemName is never null because the line above falls back to "". This means the
-                // shown text is the raw item name token, and the Localize branch is never taken.
                 __result +=
-                    $"\n<color=magenta>Transmogrified into <color=cyan>{ItemName ?? Localization.instance.Localize(ItemName)}</color></color>\n";
+                    $"\n<color=magenta>Transmogrified into <color=cyan>{Localization.instance.Localize(ItemName)}</color></color>\n";
                 if (TMGcomponent.MeshEffect > 0)
                 {
                     __result +=

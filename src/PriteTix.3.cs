@@ -10,6 +10,10 @@ namespace PriteTix
         /// </summary>
         public class TransmogrifyKGdata : BaseExtendedItemComponent
         {
+            public string ReplacedPrefab;
+            public int Variant;
+            public int MeshEffect;
+
             public override string Serialize()
             {
                 // Three pipe-separated fields, e.g. "SwordIron|2|5"; a prefab name containing '|'

@@ -26,8 +26,8 @@ namespace PriteTix
 		/// <summary>
 		/// Read together with ReqNumbers, each name paired with the count at the same index.
 		/// </summary>
-		private static ConfigEntry<string>[] ReqNames;
-		private static ConfigEntry<int>[] ReqNumbers;
+		private static ConfigEntry<string>[] ReqNames = new ConfigEntry<string>[5];
+		private static ConfigEntry<int>[] ReqNumbers = new ConfigEntry<int>[5];
 		/// <summary>
 		/// A dedicated server runs with no graphics device, so a Null device type marks the server
 		/// process rather than a client.
@@ -37,5 +37,22 @@ namespace PriteTix
 		/// Admin rights are taken from the player's debug mode flag.
 		/// </summary>
 		private static bool IsAdmin => Player.m_debugMode;
+
+		private void Awake()
+		{
+			for (int i = 0; i < 5; i++)
+			{
+				ReqNames[i] = Config.Bind("Altar", "Item " + (i + 1), i switch { 0 => "Stone", 1 => "Wood", _ => "" }, "");
+				ReqNumbers[i] = Config.Bind("Altar", "Amount " + (i + 1), i < 2 ? 10 : 0, "");
+			}
+			asset = GetAssetBundle("pritetix");
+			Altar = asset.LoadAsset<GameObject>("TransmogAltar");
+			Altar.AddComponent<AltarComponent>();
+			UIconPart = asset.LoadAsset<GameObject>("UIconPart");
+			IconReplacement = asset.LoadAsset<Sprite>("IconReplacement");
+			AUsrc = gameObject.AddComponent<AudioSource>();
+			UI_T.Init();
+			new Harmony(GUID).PatchAll();
+		}
 	}
 }
