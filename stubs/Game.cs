@@ -215,11 +215,10 @@ public class ZNetPeer
     public long m_uid;
 }
 
+/// <summary>A peer's socket in this process, which stays connected.</summary>
 public class ZSocket
 {
-    public bool m_connected = true;
-
-    public bool IsConnected() => m_connected;
+    public bool IsConnected() => true;
 
     public string GetHostName() => "localhost";
 }
