@@ -282,20 +282,20 @@ public class VisEquipment : MonoBehaviour
     public ZNetView m_nview;
     public string m_rightItem = "", m_leftItem = "", m_leftBackItem = "", m_rightBackItem = "", m_chestItem = "", m_legItem = "";
     public string m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_beardItem = "", m_hairItem = "";
-    public int m_leftItemVariant, m_leftBackItemVariant, m_shoulderItemVariant;
+    public int m_leftBackItemVariant;
     public int m_currentRightItemHash, m_currentLeftItemHash, m_currentLeftBackItemHash, m_currentRightBackItemHash;
     public int m_currentLeftBackItemVariant, m_currentChestItemHash, m_currentLegItemHash, m_currentHelmetItemHash, m_currentShoulderItemHash;
     public GameObject m_rightItemInstance, m_leftItemInstance, m_leftBackItemInstance, m_rightBackItemInstance, m_helmetItemInstance;
     public List<GameObject> m_chestItemInstances, m_legItemInstances, m_shoulderItemInstances;
 
     public void SetRightItem(string name) => m_rightItem = name;
-    public void SetLeftItem(string name, int variant) => (m_leftItem, m_leftItemVariant) = (name, variant);
+    public void SetLeftItem(string name, int variant) => m_leftItem = name;
     public void SetLeftBackItem(string name, int variant) => (m_leftBackItem, m_leftBackItemVariant) = (name, variant);
     public void SetRightBackItem(string name) => m_rightBackItem = name;
     public void SetChestItem(string name) => m_chestItem = name;
     public void SetLegItem(string name) => m_legItem = name;
     public void SetHelmetItem(string name) => m_helmetItem = name;
-    public void SetShoulderItem(string name, int variant) => (m_shoulderItem, m_shoulderItemVariant) = (name, variant);
+    public void SetShoulderItem(string name, int variant) => m_shoulderItem = name;
     public void SetUtilityItem(string name) => m_utilityItem = name;
     public void SetBeardItem(string name) => m_beardItem = name;
     public void SetHairItem(string name) => m_hairItem = name;
