@@ -15,8 +15,9 @@ namespace PriteTix
             /// </summary>
             private static void Postfix(VisEquipment __instance)
             {
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
 
                 if (__instance.m_leftItemInstance)
                 {
@@ -53,9 +54,10 @@ namespace PriteTix
             private static void Postfix(VisEquipment __instance)
             {
                 // Without a network view and its ZDO there is no stored effect index to read, so
-                // the flag stays set until a later call can use it.
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                // the flag is cleared and nothing is added.
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
 
                 if (__instance.m_helmetItemInstance)
                 {
@@ -94,8 +96,9 @@ namespace PriteTix
             
             private static void Postfix(VisEquipment __instance)
             {
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
 
                 // Capes may spawn several instances; each receives its own copy of the effect.
                 if (__instance.m_shoulderItemInstances != null && __instance.m_shoulderItemInstances.Count > 0)
@@ -136,8 +139,9 @@ namespace PriteTix
             }
             private static void Postfix(VisEquipment __instance)
             {
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
                 
                 // Empty or null instance lists mean nothing is worn in this slot, so no effect is
                 // spawned.
@@ -183,8 +187,9 @@ namespace PriteTix
             {
                 // Both back slots share one flag, so a change to either re-applies effects to both
                 // present instances, reading each from its own ZDO key.
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
                 
                 if (__instance.m_leftBackItemInstance)
                 {
@@ -228,8 +233,9 @@ namespace PriteTix
 
             private static void Postfix(VisEquipment __instance)
             {
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
                 
                 // Every chest instance gets its own effect, with particles disabled as for other
                 // armour slots.

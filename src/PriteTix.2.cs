@@ -698,8 +698,9 @@ namespace PriteTix
                 // Transfer is set in the prefix only when the hash changes. Without that check the
                 // effect would be added again on every call, even though the item instance was not
                 // rebuilt.
-                if (!Transfer || !__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (!Transfer) return;
                 Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
                 if (__instance.m_rightItemInstance)
                 {
                     // A value of 0 or below means no mesh effect. Index values run from 1 to 20

@@ -246,6 +246,9 @@ public class JobTests : IClassFixture<StartedPlugin>
         Assert.True(hand.Find("TransmogME4(Clone)/Particles").gameObject.activeSelf);
         Assert.False(chest.Find("TransmogME6(Clone)/Particles").gameObject.activeSelf);
 
+        VisEquipment preview = new GameObject("Preview").AddComponent<VisEquipment>();
+        (preview.m_rightItem, preview.m_chestItem) = ("SwordIron", "ArmorIronChest");
+        preview.UpdateEquipmentVisuals();
         look.UpdateEquipmentVisuals();
         Assert.Equal((1, 1), (hand.childCount, chest.childCount));
     }
