@@ -6,9 +6,54 @@ namespace PriteTix
 {
     public partial class PriteTix : BaseUnityPlugin
     {
-        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLeftHandEquiped))]
-        private static partial class MockLeft
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetRightHandEquiped))]
+        private static class MockRight
         {
+            private static bool Transfer;
+            /// <summary>
+            /// The flag is static, so it is shared by all VisEquipment instances, and the prefix
+            /// and postfix of one call must pair up.
+            /// </summary>
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentRightItemHash != hash) Transfer = true;
+            }
+            private static void Postfix(VisEquipment __instance)
+            {
+                // Transfer is set in the prefix only when the hash changes. Without that check the
+                // effect would be added again on every call, even though the item instance was not
+                // rebuilt.
+                if (!Transfer) return;
+                Transfer = false;
+                if (!__instance.m_nview || __instance.m_nview.m_zdo == null) return;
+                if (__instance.m_rightItemInstance)
+                {
+                    // A value of 0 or below means no mesh effect. Index values run from 1 to 20
+                    // and match IndexedMEffects.
+                    int r = __instance.m_nview.m_zdo.GetInt("TMGrightitem");
+                    GameObject effectPrefab = r > 0 ? UI_T.GetEffect(r) : null;
+                    if (effectPrefab != null)
+                    {
+                        var effect = Instantiate(effectPrefab, __instance.m_rightItemInstance.transform);
+                        var comp = effect.GetComponent<PSMeshRendererUpdater>();
+                        // The effect is given the item instance as its parent, so the parent is
+                        // the mesh the effect follows.
+                        comp.MeshObject = effect.transform.parent.gameObject;
+                        comp.UpdateMeshEffect();
+                    }
+                    
+                }
+            }
+        }
+        
+        [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLeftHandEquiped))]
+        private static class MockLeft
+        {
+            private static bool Transfer;
+            private static void Prefix(VisEquipment __instance, int hash)
+            {
+                if (__instance.m_currentLeftItemHash != hash) Transfer = true;
+            }
             /// <summary>
             /// Uses the shared Transfer flag, so it acts only after a Prefix has set it; the flag
             /// is cleared before any work so each change adds effects once.
