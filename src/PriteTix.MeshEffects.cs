@@ -7,7 +7,7 @@ namespace PriteTix
     public partial class PriteTix : BaseUnityPlugin
     {
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetRightHandEquiped))]
-        private static class MockRight
+        private static class VisEquipment_SetRightHandEquiped_Patch
         {
             private static bool Transfer;
             /// <summary>
@@ -47,7 +47,7 @@ namespace PriteTix
         }
         
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLeftHandEquiped))]
-        private static class MockLeft
+        private static class VisEquipment_SetLeftHandEquiped_Patch
         {
             private static bool Transfer;
             private static void Prefix(VisEquipment __instance, int hash)
@@ -83,7 +83,7 @@ namespace PriteTix
         }
         
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetHelmetEquiped))]
-        private static class MockHelmet
+        private static class VisEquipment_SetHelmetEquiped_Patch
         {
             /// <summary>
             /// Set in Prefix only when the equipped hash actually changes, so re-equipping the same
@@ -125,7 +125,7 @@ namespace PriteTix
         }
         
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetShoulderEquiped))]
-        private static class MockCape
+        private static class VisEquipment_SetShoulderEquiped_Patch
         {
             /// <summary>
             /// Own flag per patch class, so a change in one slot does not trigger effects for
@@ -171,7 +171,7 @@ namespace PriteTix
         }
         
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLegEquiped))]
-        private static class MockLegs
+        private static class VisEquipment_SetLegEquiped_Patch
         {
             /// <summary>
             /// Set only when the leg item hash differs from the current one.
@@ -213,7 +213,7 @@ namespace PriteTix
 
                 
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetBackEquiped))]
-        private static class MockBackItems
+        private static class VisEquipment_SetBackEquiped_Patch
         {
             private static bool Transfer;
             /// <summary>
@@ -264,7 +264,7 @@ namespace PriteTix
 
         
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetChestEquiped))]
-        private static class MockChest
+        private static class VisEquipment_SetChestEquiped_Patch
         {
             /// <summary>
             /// Set only when the chest item hash changes, so unchanged calls skip effect creation.

@@ -163,8 +163,9 @@ namespace PriteTix
                         visEq.SetRightBackItem(RightBackItemPrefab);
                         
                         // The prepared data is written to the player's network object so other
-                        // clients can read it. MockRight reads "TMGrightitem" back as an effect
-                        // index. Without a ZNetScene there is no network object to write to.
+                        // clients can read it. VisEquipment_SetRightHandEquiped_Patch reads
+                        // "TMGrightitem" back as an effect index. Without a ZNetScene there is no
+                        // network object to write to.
                         if (ZNetScene.instance)
                         {
                             player.m_nview.m_zdo.Set("TMGrightitem",rightData);
@@ -252,7 +253,7 @@ namespace PriteTix
         }
         
         [HarmonyPatch(typeof(FejdStartup), nameof(FejdStartup.Awake))]
-        private static class Game_Awake_Patch { private static void Postfix() => HotkeyBar_UpdateIcons_Patch.FirstInit = false; }
+        private static class FejdStartup_Awake_Patch { private static void Postfix() => HotkeyBar_UpdateIcons_Patch.FirstInit = false; }
         
         [HarmonyPatch(typeof(HotkeyBar), nameof(HotkeyBar.UpdateIcons))]
         private static class HotkeyBar_UpdateIcons_Patch
@@ -300,7 +301,7 @@ namespace PriteTix
 
         [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip),
                 typeof(ItemDrop.ItemData), typeof(int), typeof(bool))]
-        private static class ItemDrop_ItemData_Tooltip__Patch
+        private static class ItemDrop_ItemData_GetTooltip_Patch
         {
             private static void Postfix(ItemDrop.ItemData item, ref string __result)
             {
