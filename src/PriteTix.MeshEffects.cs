@@ -31,7 +31,7 @@ namespace PriteTix
                     // A value of 0 or below means no mesh effect. Index values run from 1 to 20
                     // and match IndexedMEffects.
                     int r = __instance.m_nview.m_zdo.GetInt("TMGrightitem");
-                    GameObject effectPrefab = r > 0 ? UI_T.GetEffect(r) : null;
+                    GameObject effectPrefab = r > 0 ? TransmogUI.GetEffect(r) : null;
                     if (effectPrefab != null)
                     {
                         var effect = Instantiate(effectPrefab, __instance.m_rightItemInstance.transform);
@@ -71,7 +71,7 @@ namespace PriteTix
                     int index = __instance.m_nview.m_zdo.GetInt("TMGleftitem", 0);
                     if (index > 0)
                     {
-                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_leftItemInstance.transform);
+                        GameObject effect = Instantiate(TransmogUI.GetEffect(index), __instance.m_leftItemInstance.transform);
                         var comp = effect.GetComponent<PSMeshRendererUpdater>();
                         // The effect is parented to the item instance, so its parent is the mesh
                         // it wraps.
@@ -109,7 +109,7 @@ namespace PriteTix
                     int index = __instance.m_nview.m_zdo.GetInt("TMGhelmetitem", 0);
                     if (index > 0)
                     {
-                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_helmetItemInstance.transform);
+                        GameObject effect = Instantiate(TransmogUI.GetEffect(index), __instance.m_helmetItemInstance.transform);
                         var comp = effect.GetComponent<PSMeshRendererUpdater>();
                         // Particle children are switched off before binding so only the mesh
                         // effect shows on worn armour.
@@ -156,7 +156,7 @@ namespace PriteTix
 
                             // A separate effect per instance, since one effect binds to a single
                             // mesh through its parent.
-                            GameObject effect = Instantiate(UI_T.GetEffect(index), cape.transform);
+                            GameObject effect = Instantiate(TransmogUI.GetEffect(index), cape.transform);
                             var comp = effect.GetComponent<PSMeshRendererUpdater>();
                             foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
                             {
@@ -197,7 +197,7 @@ namespace PriteTix
                     {
                         foreach (var leg in __instance.m_legItemInstances)
                         {
-                            GameObject effect = Instantiate(UI_T.GetEffect(index), leg.transform);
+                            GameObject effect = Instantiate(TransmogUI.GetEffect(index), leg.transform);
                             var comp = effect.GetComponent<PSMeshRendererUpdater>();
                             foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
                             {
@@ -241,7 +241,7 @@ namespace PriteTix
                     int index = __instance.m_nview.m_zdo.GetInt("TMGleftbackitem", 0);
                     if (index > 0)
                     {
-                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_leftBackItemInstance.transform);
+                        GameObject effect = Instantiate(TransmogUI.GetEffect(index), __instance.m_leftBackItemInstance.transform);
                         var comp = effect.GetComponent<PSMeshRendererUpdater>();
                         comp.MeshObject = effect.transform.parent.gameObject;
                         comp.UpdateMeshEffect();
@@ -253,7 +253,7 @@ namespace PriteTix
                     int index = __instance.m_nview.m_zdo.GetInt("TMGrightbackitem", 0);
                     if (index > 0)
                     {
-                        GameObject effect = Instantiate(UI_T.GetEffect(index), __instance.m_rightBackItemInstance.transform);
+                        GameObject effect = Instantiate(TransmogUI.GetEffect(index), __instance.m_rightBackItemInstance.transform);
                         var comp = effect.GetComponent<PSMeshRendererUpdater>();
                         comp.MeshObject = effect.transform.parent.gameObject;
                         comp.UpdateMeshEffect();
@@ -291,7 +291,7 @@ namespace PriteTix
                     {
                         foreach (var Chest in __instance.m_chestItemInstances)
                         {
-                            GameObject effect = Instantiate(UI_T.GetEffect(index), Chest.transform);
+                            GameObject effect = Instantiate(TransmogUI.GetEffect(index), Chest.transform);
                             var comp = effect.GetComponent<PSMeshRendererUpdater>();
                             foreach (var ch in effect.GetComponentsInChildren<ParticleSystem>())
                             {

@@ -57,9 +57,9 @@ namespace PriteTix
 
         private void Update()
         {
-            if (Input.GetKeyDown(KeyCode.Escape) && UI_T.IsPanelVisible())
+            if (Input.GetKeyDown(KeyCode.Escape) && TransmogUI.IsPanelVisible())
             {
-                UI_T.Hide();
+                TransmogUI.Hide();
                 Menu.instance.OnClose();
             }
         }
@@ -71,7 +71,7 @@ namespace PriteTix
             {
                 // m_dragGo exists only while an item is actually being picked up. Clearing the
                 // drag with null does not start a new altar selection.
-                if (__instance.m_dragGo) UI_T.InventoryItemClick(__instance.m_dragItem);
+                if (__instance.m_dragGo) TransmogUI.InventoryItemClick(__instance.m_dragItem);
             }
         }
 
@@ -104,7 +104,7 @@ namespace PriteTix
         {
             public bool Interact(Humanoid user, bool hold, bool alt)
             {
-                UI_T.Show();
+                TransmogUI.Show();
                 return true;
             }
 
@@ -220,12 +220,12 @@ namespace PriteTix
                 // The marker is added to the element prefab, so every slot the grid creates from
                 // it later also carries a hidden "KGtransmute" child. UpdateGui relies on finding
                 // that child.
-                GameObject iconePart = UnityEngine.Object.Instantiate(UIconPart);
-                iconePart.transform.SetParent(element);
-                iconePart.name = "KGtransmute";
-                iconePart.GetComponent<Image>().sprite = IconReplacement;
-                iconePart.GetComponent<RectTransform>().anchoredPosition = new Vector2(-36f, -26);
-                iconePart.gameObject.SetActive(false);
+                GameObject iconPart = UnityEngine.Object.Instantiate(UIconPart);
+                iconPart.transform.SetParent(element);
+                iconPart.name = "KGtransmute";
+                iconPart.GetComponent<Image>().sprite = IconReplacement;
+                iconPart.GetComponent<RectTransform>().anchoredPosition = new Vector2(-36f, -26);
+                iconPart.gameObject.SetActive(false);
             }
         }
 
@@ -274,12 +274,12 @@ namespace PriteTix
                 {
                     FirstInit = true;
                     Transform element = __instance.m_elementPrefab.transform;
-                    GameObject iconePart = UnityEngine.Object.Instantiate(UIconPart);
-                    iconePart.transform.SetParent(element);
-                    iconePart.name = "KGtransmute";
-                    iconePart.GetComponent<Image>().sprite = IconReplacement;
-                    iconePart.GetComponent<RectTransform>().anchoredPosition = new Vector2(-36f, -26);
-                    iconePart.gameObject.SetActive(false);
+                    GameObject iconPart = UnityEngine.Object.Instantiate(UIconPart);
+                    iconPart.transform.SetParent(element);
+                    iconPart.name = "KGtransmute";
+                    iconPart.GetComponent<Image>().sprite = IconReplacement;
+                    iconPart.GetComponent<RectTransform>().anchoredPosition = new Vector2(-36f, -26);
+                    iconPart.gameObject.SetActive(false);
                 }
 
                 if (!Player.m_localPlayer || Player.m_localPlayer.IsDead()) return;
@@ -314,7 +314,7 @@ namespace PriteTix
                 if (TMGcomponent.MeshEffect > 0)
                 {
                     __result +=
-                    $"<color=magenta>MeshEffect: {UI_T.GetEffectName(TMGcomponent.MeshEffect)}</color>\n";
+                    $"<color=magenta>MeshEffect: {TransmogUI.GetEffectName(TMGcomponent.MeshEffect)}</color>\n";
                 }
             }
         }
@@ -328,11 +328,11 @@ namespace PriteTix
                 // cost.
                 if (!IsServer)
                 {
-                    ZRoutedRpc.instance.Register<ZPackage>("KGtransmogrification ReceiveAdmin", ReceiveAdminStatus);
+                    ZRoutedRpc.instance.Register<ZPackage>("KGtransmogrification ReceiveAdmin", ReceiveAltarCost);
                 }
             }
 
-            private static void ReceiveAdminStatus(long sender, ZPackage package)
+            private static void ReceiveAltarCost(long sender, ZPackage package)
             {
                 package.Decompress();
                 // The order of reading must match the writer in ZnetSync: five pairs of a string
@@ -384,11 +384,11 @@ namespace PriteTix
             /// Counting the panel as an open menu makes the game treat it as open. Update then
             /// closes both the panel and the menu on Escape.
             /// </summary>
-            private static void Postfix(ref bool __result) => __result |= UI_T.IsPanelVisible();
+            private static void Postfix(ref bool __result) => __result |= TransmogUI.IsPanelVisible();
         }
         
         
-       private static class UI_T
+       private static class TransmogUI
         {
             private static GameObject UI;
             private static readonly List<GameObject> ElementsList = new();
@@ -402,7 +402,7 @@ namespace PriteTix
             private static ItemDrop.ItemData CurrentItem;
             private static string CurrentPrefab;
             private static int CurrentMeshEffect;
-            private static AudioClip TSclick;
+            private static AudioClip ClickSound;
 
             public static Action<ItemDrop.ItemData> InventoryItemClick;
 
@@ -438,7 +438,7 @@ namespace PriteTix
             public static string GetEffectName(int index) =>
                 IndexedMEffectNames.TryGetValue(index, out string name) ? name : index.ToString();
 
-            private static bool AvaliableItemTypes(ItemDrop.ItemData.ItemType type)
+            private static bool AvailableItemTypes(ItemDrop.ItemData.ItemType type)
             {
                 return type is ItemDrop.ItemData.ItemType.Shield
                     or ItemDrop.ItemData.ItemType.Tool
@@ -481,18 +481,18 @@ namespace PriteTix
                     EffectButtons.Add(UI.transform.Find("Canvas/BACKGROUND/MeshEffect" + i).gameObject);
 
                 // Button list indices run from 0 to 19, while effect numbers run from 1 to 20.
-                // That is why CickME stores index + 1 and the name lookup uses i+1.
+                // That is why ClickMeshEffect stores index + 1 and the name lookup uses i+1.
                 for (int i = 0; i < 20; i++)
                 {
                     // The loop value is copied so each listener captures its own index and not the
                     // final value of i.
-                    int deleg = i;
-                    EffectButtons[i].GetComponent<Button>().onClick.AddListener(() => CickME(deleg));
+                    int index = i;
+                    EffectButtons[i].GetComponent<Button>().onClick.AddListener(() => ClickMeshEffect(index));
                     
                     EffectButtons[i].transform.Find("Text").GetComponent<Text>().text = IndexedMEffectNames[i+1];
                 }
 
-                TSclick = asset.LoadAsset<AudioClip>("IMPACTCLICK");
+                ClickSound = asset.LoadAsset<AudioClip>("IMPACTCLICK");
                 DontDestroyOnLoad(UI);
                 UI.SetActive(false);
             }
@@ -503,7 +503,7 @@ namespace PriteTix
                 CurrentMeshEffect = 0;
             }
 
-            private static void CickME(int index)
+            private static void ClickMeshEffect(int index)
             {
                 foreach (GameObject p in EffectButtons) p.transform.Find("TF").gameObject.SetActive(false);
                 EffectButtons[index].transform.Find("TF").gameObject.SetActive(true);
@@ -514,7 +514,7 @@ namespace PriteTix
             {
                 if (CurrentItem != null && !string.IsNullOrEmpty(CurrentPrefab))
                 {
-                    AUsrc.PlayOneShot(TSclick, 0.4f);
+                    AUsrc.PlayOneShot(ClickSound, 0.4f);
                     if (CurrentItem?.Extended()?.GetComponent<TransmogrifyKGdata>() != null)
                     {
                         // Choosing the item's own prefab with no effect removes the existing
@@ -559,12 +559,12 @@ namespace PriteTix
                 ElementsList.ForEach(UnityEngine.Object.Destroy);
                 ElementsList.Clear();
 
-                List<ItemDrop.ItemData> avaliableItems = new();
+                List<ItemDrop.ItemData> availableItems = new();
                 PrefabList.Clear();
 
-                Player.m_localPlayer.m_inventory.GetAllItems(CurrentItem.m_shared.m_itemType, avaliableItems);
+                Player.m_localPlayer.m_inventory.GetAllItems(CurrentItem.m_shared.m_itemType, availableItems);
                 int offsetMultiplier = 0;
-                foreach (ItemDrop.ItemData item in avaliableItems)
+                foreach (ItemDrop.ItemData item in availableItems)
                 {
                     // Only items of the same type and the same animation state are offered. A
                     // model used in a different animation state is never listed.
@@ -581,8 +581,8 @@ namespace PriteTix
                             Localization.instance.Localize(item.m_shared.m_name);
                         element.transform.localPosition -= new Vector3(0, offsetMultiplier * OFFSET, 0);
                         PrefabList.Add(item.m_dropPrefab.name);
-                        int deleg = offsetMultiplier;
-                        element.GetComponent<Button>().onClick.AddListener(() => ClickElement(deleg));
+                        int index = offsetMultiplier;
+                        element.GetComponent<Button>().onClick.AddListener(() => ClickElement(index));
                         offsetMultiplier++;
                     }
                 }
@@ -592,13 +592,13 @@ namespace PriteTix
                 ContentRect.sizeDelta = new Vector2(ContentRect.sizeDelta.x, 3 + (OFFSET * offsetMultiplier));
             }
 
-            private static void ClickElement(int deleg)
+            private static void ClickElement(int index)
             {
                 foreach (GameObject elements in ElementsList)
                     elements.GetComponent<Image>().color = Color.white;
 
-                ElementsList[deleg].GetComponent<Image>().color = Color.green;
-                CurrentPrefab = PrefabList[deleg];
+                ElementsList[index].GetComponent<Image>().color = Color.green;
+                CurrentPrefab = PrefabList[index];
             }
 
             private static void DragItem(ItemDrop.ItemData item)
@@ -611,14 +611,14 @@ namespace PriteTix
                 // The drag is cancelled so the chosen item stays in the inventory and is only
                 // selected as a source.
                 InventoryGui.instance.SetupDragItem(null, null, 1);
-                if (item != null && AvaliableItemTypes(item.m_shared.m_itemType))
+                if (item != null && AvailableItemTypes(item.m_shared.m_itemType))
                 {
                     CurrentItem = item;
                     MainIcon.sprite = CurrentItem.GetIcon();
                     MainIcon.color = new Color(1, 1, 1, 1);
                     FillCurrentContent();
                     Tooltip.text = "CHOOSE APPEARANCE ITEM MODEL";
-                    if (EnchhantEffectCondition(item))
+                    if (EnchantEffectCondition(item))
                         EffectButtons.ForEach((btn =>
                         {
                             btn.SetActive(true);
@@ -626,7 +626,7 @@ namespace PriteTix
                 }
             }
             
-            public static bool EnchhantEffectCondition(ItemDrop.ItemData item)
+            public static bool EnchantEffectCondition(ItemDrop.ItemData item)
             {
                 // Only admins get effect buttons. Tools and shields can change their look but
                 // never get effects.

@@ -51,7 +51,7 @@ namespace PriteTix
 			UIconPart = asset.LoadAsset<GameObject>("UIconPart");
 			IconReplacement = asset.LoadAsset<Sprite>("IconReplacement");
 			AUsrc = gameObject.AddComponent<AudioSource>();
-			UI_T.Init();
+			TransmogUI.Init();
 			new Harmony(GUID).PatchAll();
 		}
 	}
