@@ -20,7 +20,7 @@ namespace PriteTix
         private static void ReapplyAltarReqs()
         {
             List<Piece.Requirement> requirements = new();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ReqNames.Length; i++)
             {
                 Piece.Requirement requirement = new()
                 {
@@ -46,13 +46,10 @@ namespace PriteTix
             // Single throws if no embedded resource name, or more than one, ends with the given
             // filename.
             string resourceName = execAssembly.GetManifestResourceNames().Single(str => str.EndsWith(filename));
-            AssetBundle bundle;
             using (Stream stream = execAssembly.GetManifestResourceStream(resourceName))
             {
-                bundle = AssetBundle.LoadFromStream(stream);
+                return AssetBundle.LoadFromStream(stream);
             }
-
-            return bundle;
         }
 
         private void Update()
@@ -93,10 +90,9 @@ namespace PriteTix
                 if (!HammerPieceTable.m_pieces.Contains(Altar))
                     HammerPieceTable.m_pieces.Add(Altar);
 
-                Piece altarPiece = Altar.GetComponent<Piece>();
                 ReapplyAltarReqs();
                 // Building the altar needs an artisan station nearby.
-                altarPiece.m_craftingStation = __instance.GetPrefab("piece_artisanstation").GetComponent<CraftingStation>();
+                Altar.GetComponent<Piece>().m_craftingStation = __instance.GetPrefab("piece_artisanstation").GetComponent<CraftingStation>();
             }
         }
 
@@ -338,7 +334,7 @@ namespace PriteTix
                 // The order of reading must match the writer in ZnetSync: five pairs of a string
                 // followed by an int. Setting the config values also replaces the client's local
                 // values with the server's.
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < ReqNames.Length; i++)
                 {
                     ReqNames[i].Value = package.ReadString();
                     ReqNumbers[i].Value = package.ReadInt();
@@ -361,7 +357,7 @@ namespace PriteTix
                 peer.m_socket.GetHostName();
                 
                 ZPackage package = new ZPackage();
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < ReqNames.Length; i++)
                 {
                     package.Write(ReqNames[i].Value);
                     package.Write(ReqNumbers[i].Value);
@@ -370,10 +366,7 @@ namespace PriteTix
                 package.Compress();
                 // The package is sent only to the peer that just sent its info. Each new client
                 // gets the cost once, when it connects.
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "KGtransmogrification ReceiveAdmin", new object[1]
-                {
-                    (object)package
-                });
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "KGtransmogrification ReceiveAdmin", package);
             }
         }
         
@@ -615,7 +608,7 @@ namespace PriteTix
                 {
                     CurrentItem = item;
                     MainIcon.sprite = CurrentItem.GetIcon();
-                    MainIcon.color = new Color(1, 1, 1, 1);
+                    MainIcon.color = Color.white;
                     FillCurrentContent();
                     Tooltip.text = "CHOOSE APPEARANCE ITEM MODEL";
                     if (EnchantEffectCondition(item))

@@ -40,7 +40,7 @@ namespace PriteTix
 
 		private void Awake()
 		{
-			for (int i = 0; i < 5; i++)
+			for (int i = 0; i < ReqNames.Length; i++)
 			{
 				ReqNames[i] = Config.Bind("Altar", "Item " + (i + 1), i switch { 0 => "Stone", 1 => "Wood", _ => "" }, "");
 				ReqNumbers[i] = Config.Bind("Altar", "Amount " + (i + 1), i < 2 ? 10 : 0, "");
