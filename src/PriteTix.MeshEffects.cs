@@ -55,7 +55,7 @@ namespace PriteTix
                 if (__instance.m_currentLeftItemHash != hash) Transfer = true;
             }
             /// <summary>
-            /// Uses the shared Transfer flag, so it acts only after a Prefix has set it; the flag
+            /// Uses the Transfer flag, so it acts only after its Prefix has set it; the flag
             /// is cleared before any work so each change adds effects once.
             /// </summary>
             private static void Postfix(VisEquipment __instance)
